@@ -394,6 +394,13 @@ namespace HotPotato
     [HarmonyPatch]
     internal static class NetPatches
     {
+        [HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.Start))]
+        [HarmonyPostfix]
+        private static void GameNetworkManagerStart()
+        {
+            Registry.BuildPrefab();
+        }
+
         [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.Start))]
         [HarmonyPostfix]
         private static void StartOfRoundStart()
