@@ -62,6 +62,11 @@ bool Run(string[] a)
 {
     if (a.Length == 0) return true;
     var held = me.Held;
+    if (!nm.IsServer && new[] { "land", "orbit", "enemy", "wall", "save", "load" }.Contains(a[0]))
+    {
+        Console.WriteLine("Only the host can do that.");
+        return true;
+    }
     switch (a[0])
     {
         case "land": round.Land(a[1]); break;

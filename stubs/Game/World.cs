@@ -251,7 +251,7 @@ public class RoundManager
 // client tells the host, which applies it and passes it on to the other clients.
 internal static class GameSync
 {
-    static readonly string[] Names = { "Game.Grab", "Game.Drop", "Game.Player", "Game.Values", "Game.Wall" };
+    static readonly string[] Names = { "Game.Join", "Game.Grab", "Game.Drop", "Game.Player", "Game.Values", "Game.Wall" };
 
     static NetworkManager Nm => NetworkManager.Singleton;
 
@@ -291,6 +291,14 @@ internal static class GameSync
     internal static void Register()
     {
         var c = Nm.CustomMessagingManager;
+        // A player who joins late is sent the scrap values and where everyone stands.
+        c.RegisterNamedMessageHandler("Game.Join", (from, r) =>
+        {
+            var items = Nm.SpawnManager.SpawnedObjects.Values.Select(o => o.GetComponent<GrabbableObject>()).Where(g => g != null).ToList();
+            RoundManager.Instance.SyncScrapValuesClientRpc(items.Select(g => (NetworkObjectReference)g.NetworkObject).ToArray(), items.Select(g => g.scrapValue).ToArray());
+            foreach (var p in StartOfRound.Instance.allPlayerScripts) SendPlayer(p);
+        });
+        if (!Nm.IsServer) Send("Game.Join", w => { });
         c.RegisterNamedMessageHandler("Game.Grab", (from, r) =>
         {
             r.ReadValueSafe(out ulong id); r.ReadValueSafe(out ulong who);
