@@ -140,8 +140,7 @@ public class StartOfRound
         if (!_levels.TryGetValue(moon, out var level))
         {
             level = _levels[moon] = new SelectableLevel { PlanetName = moon };
-            var sheet = NetworkManager.Singleton.NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab.GetComponent<GrabbableObject>())
-                .First(g => g != null && g.itemProperties.isScrap).itemProperties;
+            var sheet = PrefabItems().First(g => g.itemProperties.isScrap).itemProperties;
             level.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = sheet, rarity = Moons.Contains(moon) ? 20 : 30 });
         }
         inShipPhase = false;
@@ -173,8 +172,11 @@ public class StartOfRound
         if (NetworkManager.Singleton.IsServer) GameSync.Send("Game.Wall", w => { foreach (var f in new[] { x1, z1, x2, z2 }) w.WriteValueSafe(in f); });
     }
 
-    static IEnumerable<GrabbableObject> Items() => NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values
+    internal static List<GrabbableObject> Items() => NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values
         .Select(o => o.GetComponent<GrabbableObject>()).Where(g => g != null && !g.deactivated).ToList();
+
+    static List<GrabbableObject> PrefabItems() => NetworkManager.Singleton.NetworkConfig.Prefabs.Prefabs
+        .Select(p => p.Prefab.GetComponent<GrabbableObject>()).Where(g => g != null).ToList();
 
     // Each spawned item a line: name, position, value and its save data when it saves one.
     public void Save(string path) => File.WriteAllLines(path, Items().Select(g => string.Join("\t",
@@ -186,7 +188,7 @@ public class StartOfRound
     public void Load(string path)
     {
         foreach (var g in Items()) g.NetworkObject.Despawn(true);
-        var prefabs = NetworkManager.Singleton.NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab.GetComponent<GrabbableObject>()).Where(g => g != null).ToList();
+        var prefabs = PrefabItems();
         var refs = new List<NetworkObjectReference>();
         var values = new List<int>();
         foreach (var f in File.ReadAllLines(path).Select(l => l.Split('\t')))
@@ -294,7 +296,7 @@ internal static class GameSync
         // A player who joins late is sent the scrap values and where everyone stands.
         c.RegisterNamedMessageHandler("Game.Join", (from, r) =>
         {
-            var items = Nm.SpawnManager.SpawnedObjects.Values.Select(o => o.GetComponent<GrabbableObject>()).Where(g => g != null).ToList();
+            var items = StartOfRound.Items();
             RoundManager.Instance.SyncScrapValuesClientRpc(items.Select(g => (NetworkObjectReference)g.NetworkObject).ToArray(), items.Select(g => g.scrapValue).ToArray());
             foreach (var p in StartOfRound.Instance.allPlayerScripts) SendPlayer(p);
         });
