@@ -81,7 +81,7 @@ internal static class DebugTools
         // A dropped potato has forgotten who had it; assign this one to its current holder.
         if (potato.LastHolder == ulong.MaxValue && potato.isHeld && potato.playerHeldBy != null)
             potato.LastHolder = potato.playerHeldBy.playerClientId;
-        Net.SendState(potato, 1, null);
+        Net.SendState(potato, Net.EvArmed, null);
         return "nearest hot potato: 5 s left";
     }
 

@@ -214,7 +214,7 @@ namespace HotPotato
                     Remaining = UnityEngine.Random.Range(lo, Mathf.Max(lo, Plugin.FuseMax.Value));
                     _baseValue = Mathf.Max(1, scrapValue);
                     LastHolder = holder.playerClientId;
-                    events |= 1;
+                    events |= Net.EvArmed;
                     Plugin.Log.LogInfo($"HotPotato: armed by {holder.playerUsername}, {Remaining:F1} s.");
                 }
                 else if (holder.playerClientId != LastHolder)
@@ -239,7 +239,7 @@ namespace HotPotato
                             RoundManager.Instance?.SyncScrapValuesClientRpc(
                                 new NetworkObjectReference[] { NetworkObject }, new int[] { v });
                         }
-                        events |= 2;
+                        events |= Net.EvHandoff;
                         Plugin.Log.LogInfo($"HotPotato: handoff {Handoffs} to {holder.playerUsername}: ${v}, {Remaining:F1} s left.");
                     }
                     LastHolder = holder.playerClientId;
@@ -253,7 +253,7 @@ namespace HotPotato
             bool pause = ShouldPause();
             // Event bits: 1 is arming, 2 a handoff, 4 a pause change. ApplyState plays the arm and
             // handoff sounds from them on every peer.
-            if (pause != Paused) { Paused = pause; events |= 4; }
+            if (pause != Paused) { Paused = pause; events |= Net.EvPause; }
 
             if (!Paused) Remaining -= Time.deltaTime;
 
@@ -343,8 +343,8 @@ namespace HotPotato
             float v = Mathf.Clamp01(Plugin.Volume.Value);
             // The first beep is held off 0.8 s so it does not fall on the arm sound. Pitch is
             // reset because beeps raise it.
-            if ((events & 1) != 0 && Registry.Arm != null) { _audio.pitch = 1f; _audio.PlayOneShot(Registry.Arm, v); _beepTimer = 0.8f; }
-            if ((events & 2) != 0 && Registry.Handoff != null) { _audio.pitch = 1f; _audio.PlayOneShot(Registry.Handoff, v * 0.9f); _pulse = 1f; }
+            if ((events & Net.EvArmed) != 0 && Registry.Arm != null) { _audio.pitch = 1f; _audio.PlayOneShot(Registry.Arm, v); _beepTimer = 0.8f; }
+            if ((events & Net.EvHandoff) != 0 && Registry.Handoff != null) { _audio.pitch = 1f; _audio.PlayOneShot(Registry.Handoff, v * 0.9f); _pulse = 1f; }
         }
 
         internal void Vanish()
