@@ -1,15 +1,15 @@
 using UnityEngine;
-using HDLightData = UnityEngine.Rendering.HighDefinition.HDAdditionalLightData;
+using UnityEngine.Rendering.HighDefinition;
 
 namespace HotPotato;
 
 // Fades a light's strength as a squared ease-out, then destroys its GameObject.
 internal class FadeLight : MonoBehaviour
 {
-    private HDLightData _hd;
+    private HDAdditionalLightData _hd;
     private float _lumen, _len, _t;
 
-    internal void Init(HDLightData hd, float lumen, float seconds)
+    internal void Init(HDAdditionalLightData hd, float lumen, float seconds)
     {
         _hd = hd;
         _lumen = lumen;
@@ -23,6 +23,6 @@ internal class FadeLight : MonoBehaviour
         var k = 1f - _t / _len;
         if (k <= 0f) { Destroy(gameObject); return; }
         // Halfway through, k is 0.5 and the light is at a quarter of its lumens.
-        _hd.SetIntensity(_lumen * k * k, UnityEngine.Rendering.HighDefinition.LightUnit.Lumen);
+        _hd.SetIntensity(_lumen * k * k, LightUnit.Lumen);
     }
 }
