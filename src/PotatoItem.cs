@@ -372,7 +372,7 @@ namespace HotPotato
                     if (pl == null || pl.ItemSlots == null) continue;
                     for (int i = 0; i < pl.ItemSlots.Length; i++)
                     {
-                        if (pl.ItemSlots[i] != (GrabbableObject)this) continue;
+                        if (pl.ItemSlots[i] != this) continue;
                         handled = true;
                         // A slot that fails is logged and skipped, so the remaining slots and
                         // players are still cleared.
@@ -569,7 +569,7 @@ namespace HotPotato
             Item.automaticallySetUsingPower = false;
             Item.meshVariants = new Mesh[0];
             Item.materialVariants = new Material[0];
-            Item.spawnPositionTypes = new System.Collections.Generic.List<ItemGroup>();
+            Item.spawnPositionTypes = new List<ItemGroup>();
             Item.toolTips = new[] { "Throw : [LMB]" };
             // Held pose and resting pose.
             Item.verticalOffset = 0.11f;
