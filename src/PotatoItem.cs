@@ -578,13 +578,13 @@ namespace HotPotato
             Item.rotationOffset = new Vector3(0f, 0f, -90f);
             Item.weight = 1.12f;
 
-            var ga = root.AddComponent<PotatoItem>();
-            ga.itemProperties = Item;
-            ga.grabbable = true;
-            ga.grabbableToEnemies = false;
-            ga.isInFactory = true;
+            var potato = root.AddComponent<PotatoItem>();
+            potato.itemProperties = Item;
+            potato.grabbable = true;
+            potato.grabbableToEnemies = false;
+            potato.isInFactory = true;
             // The body's renderer, or any renderer in the model if there is no "Body".
-            ga.mainObjectRenderer =
+            potato.mainObjectRenderer =
                 model.transform.Find("Body")?.GetComponentInChildren<MeshRenderer>() ??
                 model.GetComponentInChildren<MeshRenderer>();
 
