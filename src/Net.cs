@@ -291,7 +291,7 @@ namespace HotPotato
             float d = Vector3.Distance(chest, b.Pos);
             if (d > b.Radius) return;
             // The ray starts 0.2 m up so the floor under the core doesn't count as cover.
-            if (Physics.Linecast(b.Pos + Vector3.up * 0.2f, chest, 256, QueryTriggerInteraction.Ignore))
+            if (Physics.Linecast(b.Pos + Vector3.up * 0.2f, chest, 1 << 8, QueryTriggerInteraction.Ignore))
                 return; // behind cover
             // Knockback falls with distance but is capped below 1 m: d=0.5 gives 30, d=3 gives 10.
             Vector3 force = (chest - b.Pos).normalized * 30f / Mathf.Max(1f, d);
@@ -316,7 +316,7 @@ namespace HotPotato
         private static void HurtOwnedEnemies(Boom b)
         {
             // Triggers are included because enemy hit colliders may be triggers.
-            int n = Physics.OverlapSphereNonAlloc(b.Pos, b.Radius, Hits, 524288, QueryTriggerInteraction.Collide);
+            int n = Physics.OverlapSphereNonAlloc(b.Pos, b.Radius, Hits, 1 << 19, QueryTriggerInteraction.Collide);
             // One enemy can own several colliders; each enemy is hit once.
             var seen = new HashSet<EnemyAI>();
             for (int i = 0; i < n; i++)
@@ -327,7 +327,7 @@ namespace HotPotato
                 if (!seen.Add(e)) continue;
                 float d = Vector3.Distance(b.Pos, e.transform.position);
                 if (Physics.Linecast(b.Pos + Vector3.up * 0.2f, e.transform.position + Vector3.up * 0.5f,
-                        256, QueryTriggerInteraction.Ignore)) continue;
+                        1 << 8, QueryTriggerInteraction.Ignore)) continue;
                 try
                 {
                     // Enemies within half the radius take 3 hits and the rest take 1. With radius
