@@ -35,11 +35,8 @@ namespace UnityEngine
             return o;
         }
 
-        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
-        {
-            var go = Copy(original, null, position, rotation);
-            return go;
-        }
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
+            Copy(original, null, position, rotation);
 
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays) =>
             Copy(original, parent);
